@@ -1,0 +1,6 @@
+namespace ZalbeTec;
+
+// The toolkit's button.
+internal class TkButton : Button
+{
+}
