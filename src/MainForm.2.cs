@@ -138,7 +138,7 @@ public sealed partial class MainForm : Form
         Text = text,
         AutoSize = false,
         Size = new Size(155, 28),
-        Padding = new Padding(6, 3, 6, 3),
+        Padding = new Padding(6, 2, 6, 2),
         Margin = new Padding(0, 0, 8, 4),
         FlatStyle = FlatStyle.Flat
     };
