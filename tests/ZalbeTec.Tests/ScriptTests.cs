@@ -8,14 +8,16 @@ public class ScriptTests
     private static List<(string hostname, string ip)> Parse(string stdout) =>
         (List<(string, string)>)Ui.Call(typeof(MainForm), "ParseTraceTargets", stdout)!;
 
-    [Fact]
-    public void Broker_reachability_reports_every_endpoint()
+    [Theory]
+    [InlineData("Test-FenleLioBrokerReachability.ps1", "broker.fenlelio.example:443", "gateway.fenlelio.example")]
+    [InlineData("Test-FenleLioConnectorReachability.ps1", "relay.fenlelio.example:443", "connect.fenlelio.example")]
+    public void Reachability_checks_report_their_own_endpoints(string script, string firstEndpoint, string secondHost)
     {
-        var (code, stdout, _) = Ui.RunScript("Test-FenleLioBrokerReachability.ps1", "");
+        var (code, stdout, _) = Ui.RunScript(script, "");
         Assert.Equal(0, code);
-        Assert.Contains("broker.fenlelio.example:443  DNS", stdout);
+        Assert.Contains(firstEndpoint + "  DNS", stdout);
         string report = File.ReadAllText(stdout.Split('\n').Single(l => l.StartsWith("Report: ")).Substring(8).Trim());
-        Assert.Contains("gateway.fenlelio.example", report);
+        Assert.Contains(secondHost, report);
     }
 
     [Fact]

@@ -1,19 +1,24 @@
 <#
 .SYNOPSIS
-    Broker Reachability: DNS, TCP and HTTPS from this machine to the FenleLio broker endpoints.
+    Broker Reachability / Connector Reachability: DNS, TCP and HTTPS from this machine to the
+    FenleLio broker endpoints, or to the connector relay endpoints.
 .DESCRIPTION
-    Writes BrokerReachability_<timestamp>.html into Desktop\FenleLio Reports\reports and prints
-    one "TRACE_TARGET ip=<ip> host=<host>" line per endpoint that resolves but does not answer,
-    which the toolkit turns into an automatic Trace Route.
+    Ships twice, as Test-FenleLioBrokerReachability.ps1 and Test-FenleLioConnectorReachability.ps1;
+    the name it runs under picks the endpoints. Writes <Broker|Connector>Reachability_<timestamp>.html
+    into Desktop\FenleLio Reports\reports and prints one "TRACE_TARGET ip=<ip> host=<host>" line
+    per endpoint that resolves but does not answer, which the toolkit turns into an automatic Trace Route.
 #>
 $ErrorActionPreference = 'Stop'
 
-$ReportType = 'BrokerReachability'
-$Title      = 'Broker Reachability'
-$Endpoints  = @(
-    @{ Host = 'broker.fenlelio.example';  Port = 443  },
-    @{ Host = 'gateway.fenlelio.example'; Port = 8443 }
-)
+if ((Split-Path -Leaf $PSCommandPath) -like '*Connector*') {
+    $ReportType = 'ConnectorReachability'
+    $Title      = 'Connector Reachability'
+    $Endpoints  = @(@{ Host = 'relay.fenlelio.example'; Port = 443 }, @{ Host = 'connect.fenlelio.example'; Port = 8443 })
+} else {
+    $ReportType = 'BrokerReachability'
+    $Title      = 'Broker Reachability'
+    $Endpoints  = @(@{ Host = 'broker.fenlelio.example'; Port = 443 }, @{ Host = 'gateway.fenlelio.example'; Port = 8443 })
+}
 
 function Test-Endpoint([string]$HostName, [int]$Port) {
     $r = [ordered]@{ Host = $HostName; Port = $Port; IP = ''; DNS = 'FAIL'; TCP = 'not tried'; HTTPS = 'not tried'; Detail = '' }
