@@ -119,6 +119,8 @@ public sealed partial class MainForm : Form
         rbCustom.CheckedChanged += (_, _) =>
         {
             txtCustomHours.Enabled = rbCustom.Checked;
+            if (rbCustom.Checked)
+                foreach (var preset in rbPanel.Controls.OfType<RadioButton>()) preset.Checked = false; // Custom sits in its own panel
             if (rbCustom.Checked && int.TryParse(txtCustomHours.Text, out int h) && h > 0)
                 selectedHours = h;
         };

@@ -82,12 +82,29 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Host_event_check_reports_unreadable_sources_and_the_posture()
+    public void Host_event_check_runs_for_the_preset_clicked_after_custom_and_reports_unreadable_sources()
     {
-        using var proc = ScriptRunner.RunElevated("Test-FenleLioHostEventCheck.ps1", "-HoursBack 12")!;
-        Assert.True(proc.WaitForExit(120_000));
-        string html = File.ReadAllText(Ui.Reports("HostEventCheck").OrderBy(f => f).Last());
-        Assert.Contains("Window: last 12 hour(s)", html);
+        Ui.ClearReports();
+        Ui.WithForm(form =>
+        {
+            // The dialog is modal: a timer inside its loop checks Custom, goes back to the 24 hours preset and runs.
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Host Event Check");
+                if (dlg == null) return;
+                timer.Stop();
+                IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
+                All(dlg).OfType<RadioButton>().Single(r => r.Text == "Custom:").PerformClick();
+                All(dlg).OfType<RadioButton>().Single(r => r.Text == "24 hours (default)").PerformClick();
+                All(dlg).OfType<Button>().Single(b => b.Text == "Run").PerformClick();
+            };
+            timer.Start();
+            Ui.Get<Button>(form, "_btnHostEventCheck").PerformClick();
+            Assert.True(Ui.Until(() => Ui.Get<DataGridView>(form, "_grid").Rows.Count == 1, 120_000));
+        });
+        string html = File.ReadAllText(Ui.Reports("HostEventCheck").Single());
+        Assert.Contains("Window: last 24 hour(s)", html);
         Assert.Contains("<h3>Failed logons (Security 4625)</h3><p class='na'>Unavailable:", html);
         Assert.Contains("<td>RDS services</td>", html);
     }
