@@ -99,7 +99,7 @@ public sealed partial class MainForm : Form
             proc.EnableRaisingEvents = true;
             proc.Exited += (_, _) =>
             {
-                BeginInvoke((Action)OnNetMonExited);
+                BeginInvoke(OnNetMonExited);
             };
         }
         catch (Exception ex)
@@ -592,13 +592,13 @@ public sealed partial class MainForm : Form
         bool fixHklm, bool fixHkcu, bool fixHostTransport, bool fixHostFirewall,
         string logDir)
     {
-        string u = logDir.Replace("'", "''");
+        string quotedLogDir = logDir.Replace("'", "''");
         return
             $"$FixClientHKLM = {(fixHklm             ? "$true" : "$false")}\n" +
             $"$FixClientHKCU = {(fixHkcu             ? "$true" : "$false")}\n" +
             $"$FixHostTransport = {(fixHostTransport ? "$true" : "$false")}\n" +
             $"$FixHostFirewall = {(fixHostFirewall   ? "$true" : "$false")}\n" +
-            $"$UdpLogDir = '{u}'\n" +
+            $"$UdpLogDir = '{quotedLogDir}'\n" +
             UdpFixPayload;
     }
 

@@ -6,8 +6,6 @@ namespace ZalbeTec;
 
 public sealed partial class MainForm : Form
 {
-    // ══ MODAL DIALOGS: HOST EVENT CHECK, CROSS-REF LOGS ══
-
     // ══ HOST EVENT CHECK MODAL ══════════════════════════════════════════════════
 
     private void ShowHostEventCheckModal()
@@ -281,7 +279,7 @@ public sealed partial class MainForm : Form
         btnSelectAll.FlatAppearance.BorderColor  = DkBorder;
         btnSelectNone.FlatAppearance.BorderColor = DkBorder;
 
-        var ssPanel = new FlowLayoutPanel
+        var selectButtonsPanel = new FlowLayoutPanel
         {
             AutoSize      = true,
             AutoSizeMode  = AutoSizeMode.GrowAndShrink,
@@ -291,8 +289,8 @@ public sealed partial class MainForm : Form
             Margin        = new Padding(0, 0, 0, 2),
             BackColor     = Color.Transparent
         };
-        ssPanel.Controls.Add(btnSelectAll);
-        ssPanel.Controls.Add(btnSelectNone);
+        selectButtonsPanel.Controls.Add(btnSelectAll);
+        selectButtonsPanel.Controls.Add(btnSelectNone);
 
         var clb = new CheckedListBox
         {
@@ -475,7 +473,7 @@ public sealed partial class MainForm : Form
         btnPanel.Controls.Add(btnBrowse);
 
         layout.Controls.Add(lblDesc, 0, 0);
-        layout.Controls.Add(ssPanel, 0, 1);
+        layout.Controls.Add(selectButtonsPanel, 0, 1);
         layout.Controls.Add(clb,     0, 2);
         layout.Controls.Add(gbTime,  0, 3);
         layout.Controls.Add(btnPanel, 0, 4);

@@ -226,7 +226,7 @@ public sealed partial class MainForm : Form
     {
         foreach (Control c in controls)
         {
-            if (c is Panel && c == _dotSentry || c is Panel && c == _dotSecureConnect || c is Panel && c == _dotConnector || c is Panel && c == _dotUdp) continue;
+            if (c == _dotSentry || c == _dotSecureConnect || c == _dotConnector || c == _dotUdp) continue;
             if (c is DataGridView) continue;
 
             switch (c)
@@ -367,13 +367,12 @@ public sealed partial class MainForm : Form
 
     private void ApplyConnectorStatus(Panel dot, Label lbl, ComponentStatus status)
     {
-        (Color bulb, string same, Color lblFg) = status.State switch
+        (Color bulb, string label, Color lblFg) = status.State switch
         {
             InstallState.Running => (Color.FromArgb(76, 175, 80), "Running", Color.FromArgb(76, 175, 80)),
             InstallState.ServiceStopped => (Color.FromArgb(255, 167, 38), "Installed (not running)", Color.FromArgb(255, 167, 38)),
             _ => (Color.FromArgb(117, 117, 117), "Not installed", ColorTranslator.FromHtml("#9aa0a6"))
         };
-        string label = same;
         if (status.State != InstallState.NotInstalled)
         {
             string scope = status.Scope switch
