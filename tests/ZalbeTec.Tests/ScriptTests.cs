@@ -94,10 +94,10 @@ public class ScriptTests
                 var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Host Event Check");
                 if (dlg == null) return;
                 timer.Stop();
-                IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
-                All(dlg).OfType<RadioButton>().Single(r => r.Text == "Custom:").PerformClick();
-                All(dlg).OfType<RadioButton>().Single(r => r.Text == "24 hours (default)").PerformClick();
-                All(dlg).OfType<Button>().Single(b => b.Text == "Run").PerformClick();
+                var controls = ((IEnumerable<Control>)Ui.Call(typeof(MainForm), "AllControls", dlg.Controls)!).ToList();
+                controls.OfType<RadioButton>().Single(r => r.Text == "Custom:").PerformClick();
+                controls.OfType<RadioButton>().Single(r => r.Text == "24 hours (default)").PerformClick();
+                controls.OfType<Button>().Single(b => b.Text == "Run").PerformClick();
             };
             timer.Start();
             Ui.Get<Button>(form, "_btnHostEventCheck").PerformClick();
